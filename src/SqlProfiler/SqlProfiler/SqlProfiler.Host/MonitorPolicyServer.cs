@@ -31,8 +31,8 @@ namespace SqlServerProfiler.Host
 
         private Queue<string> _queues = new Queue<string>();
         private static readonly string POLICY_REQUEST_STRING = "<policy-file-request/>";
-        private static readonly string POLICY_FILE = Application.StartupPath + @"\Policy.xml";
-        private static readonly string TDF_FILE = Application.StartupPath + @"\Custom.tdf";
+        private static readonly string POLICY_FILE = Path.Combine(Application.StartupPath, "Policy.xml");
+        private static readonly string TDF_FILE = Path.Combine(Application.StartupPath, "Custom.tdf");
 
 
         private static readonly object _lock = new object();
@@ -55,9 +55,10 @@ namespace SqlServerProfiler.Host
 
                 while (true)
                 {
+                    Thread.Sleep(200);
                     lock (_lock)
                     {
-                        if (_queues.Count == 0) { Thread.Sleep(200); continue; }
+                        if (_queues.Count == 0) { continue; }
 
                         var msg = _queues.Dequeue();
                         Console.WriteLine(msg);
@@ -85,7 +86,6 @@ namespace SqlServerProfiler.Host
                                 }
                             }
                         }
-                        Thread.Sleep(200);
                     }
                 }
             }
