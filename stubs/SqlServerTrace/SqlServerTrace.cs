@@ -1,9 +1,11 @@
 // Stand-in for SQL Server's trace: SMO's SqlConnectionInfo and TraceServer (ConnectionInfoExtended).
 // The real TraceServer ships only with SQL Server's own tools and needs a running SQL Server, neither of
 // which can be had here. This one contacts no server: it reads the template's column names, one a line,
-// and takes trace events from standard input, one a line, values tab-separated in the template's order.
+// and follows the file trace-events.txt in the current folder as a live trace: each line appended to it
+// is one event, values tab-separated in the template's order.
 using System;
 using System.IO;
+using System.Threading;
 
 namespace Microsoft.SqlServer.Management.Common
 {
@@ -24,22 +26,28 @@ namespace Microsoft.SqlServer.Management.Trace
     {
         private string[] _columns;
         private string[] _values;
+        private StreamReader _events;
         private bool _closed;
 
         public void InitializeAsReader(SqlConnectionInfo connectionInfo, string templateFile)
         {
             _columns = File.ReadAllLines(templateFile);
+            _events = new StreamReader(new FileStream("trace-events.txt", FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite));
+            _events.BaseStream.Seek(0, SeekOrigin.End);
         }
 
         public bool Read()
         {
-            string line;
-            while (!_closed && (line = Console.In.ReadLine()) != null)
+            while (!_closed)
             {
-                if (string.IsNullOrWhiteSpace(line))
-                    continue;
-                _values = line.Split('\t');
-                return true;
+                string line = _events.ReadLine();
+                if (line == null)
+                    Thread.Sleep(100);
+                else if (!string.IsNullOrWhiteSpace(line))
+                {
+                    _values = line.Split('\t');
+                    return true;
+                }
             }
             return false;
         }
@@ -58,6 +66,7 @@ namespace Microsoft.SqlServer.Management.Trace
         public void Close()
         {
             _closed = true;
+            _events.Dispose();
         }
     }
 }

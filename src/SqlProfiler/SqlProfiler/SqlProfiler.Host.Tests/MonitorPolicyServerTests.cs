@@ -1,11 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
-using System.IO.Pipes;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -13,19 +14,31 @@ using Xunit;
 
 namespace SqlServerProfiler.Host.Tests
 {
-    // One server a test process: its ports are fixed and Stop does not free them.
+    // The program as a user starts it, in a folder of its own where the stand-in follows trace-events.txt.
     public class RunningServer : IDisposable
     {
-        private readonly MonitorPolicyServer _server = new MonitorPolicyServer();
-        private readonly AnonymousPipeServerStream _pipe = new AnonymousPipeServerStream(PipeDirection.Out);
+        private readonly Process _program;
         public readonly StreamWriter Feed;
 
         public RunningServer()
         {
-            Console.SetIn(new StreamReader(new AnonymousPipeClientStream(PipeDirection.In, _pipe.ClientSafePipeHandle)));
-            Feed = new StreamWriter(_pipe) { AutoFlush = true };
-            new Thread(_server.Start) { IsBackground = true }.Start();
+            // Start returns; an event that fails to read ends the trace, not the process; Stop frees the fixed ports
+            // for the program started below.
+            var server = new MonitorPolicyServer();
+            Assert.True(Task.Run(server.Start).Wait(5000));
             Thread.Sleep(1000);
+            File.AppendAllText("trace-events.txt", "\tselect 'no EventClass'\n");
+            Thread.Sleep(500);
+            server.Stop();
+
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            _program = Process.Start(new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SqlProfiler.Host.exe"))
+            {
+                WorkingDirectory = folder, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
+            });
+            while (!_program.StandardOutput.ReadLine().StartsWith("TraceServer")) { }
+            _program.StandardOutput.ReadToEndAsync();
+            Feed = new StreamWriter(new FileStream(Path.Combine(folder, "trace-events.txt"), FileMode.Append, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true };
         }
 
         public static Socket Connect(int port)
@@ -33,6 +46,14 @@ namespace SqlServerProfiler.Host.Tests
             var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) { ReceiveTimeout = 5000 };
             socket.Connect(Common.SERVER_TCP_IP, port);
             return socket;
+        }
+
+        public static void Reset(int port)
+        {
+            using (var socket = Connect(port))
+            {
+                socket.LingerState = new LingerOption(true, 0);
+            }
         }
 
         public static Socket Subscribe()
@@ -43,14 +64,19 @@ namespace SqlServerProfiler.Host.Tests
             return socket;
         }
 
-        // Stop on the running server closes the subscribers' connections.
+        // Enter stops the program: it closes the subscribers' connections and the process ends.
         public void Dispose()
         {
             using (var client = Subscribe())
             {
-                _server.Stop();
+                _program.StandardInput.WriteLine();
                 Assert.Equal(0, client.Receive(new byte[1]));
             }
+            var exited = _program.WaitForExit(5000);
+            if (!exited)
+                _program.Kill();
+            Assert.True(exited);
+            Assert.Equal(0, _program.ExitCode);
             Feed.Dispose();
         }
     }
@@ -67,6 +93,7 @@ namespace SqlServerProfiler.Host.Tests
         [Fact]
         public void AnswersOnlyThePolicyRequestWithPolicyFile()
         {
+            RunningServer.Reset(Common.SERVER_POLICY_TCP_PORT);
             using (var other = RunningServer.Connect(Common.SERVER_POLICY_TCP_PORT))
             {
                 other.ReceiveTimeout = 500;
@@ -94,16 +121,27 @@ namespace SqlServerProfiler.Host.Tests
                 { string.Join("\t", full), full },
                 { "12", columns.Select(c => c == "EventClass" ? "12" : "").ToArray() }
             };
+            RunningServer.Reset(Common.SERVER_INFO_TCP_PORT);
             using (var client = RunningServer.Subscribe())
             {
+                var buff = new byte[4096];
+                var json = "";
                 foreach (var e in events)
                 {
                     _running.Feed.WriteLine(e.Key);
-                    var buff = new byte[4096];
-                    var json = Encoding.GetEncoding("gb2312").GetString(buff, 0, client.Receive(buff));
+                    json = Encoding.GetEncoding("gb2312").GetString(buff, 0, client.Receive(buff));
                     Assert.Equal(columns.Zip(e.Value, (c, v) => new { c, v }).ToDictionary(x => x.c, x => x.v),
                         JsonConvert.DeserializeObject<Dictionary<string, string>>(json));
                 }
+
+                // A burst is sent as it comes, not one event a turn of the main loop.
+                var watch = Stopwatch.StartNew();
+                _running.Feed.Write(string.Concat(Enumerable.Repeat("12\n", 20)));
+                var received = "";
+                while (received.Length < 20 * json.Length)
+                    received += Encoding.ASCII.GetString(buff, 0, client.Receive(buff));
+                Assert.Equal(string.Concat(Enumerable.Repeat(json, 20)), received);
+                Assert.True(watch.ElapsedMilliseconds < 2000);
             }
         }
 

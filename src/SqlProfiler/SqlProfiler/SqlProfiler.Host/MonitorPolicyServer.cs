@@ -53,41 +53,43 @@ namespace SqlServerProfiler.Host
                 _infoThread = CreateThread(InfoRequest);
                 _traceServerThread = CreateThread(TraceServerRequest);
 
-                while (true)
+                CreateThread(() =>
                 {
-                    Thread.Sleep(200);
-                    lock (_lock)
+                    while (_started)
                     {
-                        if (_queues.Count == 0) { continue; }
-
-                        var msg = _queues.Dequeue();
-                        Console.WriteLine(msg);
-                        var sendStr = Encoding.GetEncoding("gb2312").GetBytes(msg);
-                        _clientList.RemoveAll(o => !o.Connected);
-                        foreach (var socket in _clientList)
+                        lock (_lock)
                         {
-                            if (socket.Connected)
+                            if (_queues.Count == 0) { Monitor.Wait(_lock, 200); continue; }
+
+                            var msg = _queues.Dequeue();
+                            Console.WriteLine(msg);
+                            var sendStr = Encoding.GetEncoding("gb2312").GetBytes(msg);
+                            _clientList.RemoveAll(o => !o.Connected);
+                            foreach (var socket in _clientList)
                             {
-                                try
+                                if (socket.Connected)
                                 {
-                                    socket.Send(sendStr);
-                                }
-                                catch (SocketException ex)
-                                {
-                                    if (ex.ErrorCode == 10054)
+                                    try
                                     {
-                                        continue;
+                                        socket.Send(sendStr);
                                     }
-                                    Console.WriteLine(ex.ErrorCode + "：" + ex.ToString());
-                                }
-                                catch (Exception ex)
-                                {
-                                    Console.WriteLine(ex.ToString());
+                                    catch (SocketException ex)
+                                    {
+                                        if (ex.ErrorCode == 10054)
+                                        {
+                                            continue;
+                                        }
+                                        Console.WriteLine(ex.ErrorCode + "：" + ex.ToString());
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        Console.WriteLine(ex.ToString());
+                                    }
                                 }
                             }
                         }
                     }
-                }
+                });
             }
             catch (Exception ex)
             {
@@ -114,15 +116,22 @@ namespace SqlServerProfiler.Host
             {
                 _infoThread.Abort();
             }
-            foreach (var socket in _clientList)
+            if (_traceServerThread != null)
             {
-                if (socket.Connected)
-                {
-                    socket.Close();
-                }
+                _traceServerThread.Abort();
             }
+            lock (_lock)
+            {
+                foreach (var socket in _clientList)
+                {
+                    if (socket.Connected)
+                    {
+                        socket.Close();
+                    }
+                }
 
-            _clientList.Clear();
+                _clientList.Clear();
+            }
 
 
         }
@@ -147,29 +156,38 @@ namespace SqlServerProfiler.Host
 
         private void PolicyRequest()
         {
-            Socket tcp_policy_socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            tcp_policy_socket.Bind(new IPEndPoint(IPAddress.Parse(Common.SERVER_TCP_IP), Common.SERVER_POLICY_TCP_PORT));
-            tcp_policy_socket.Listen(10);
-            while (true)
+            using (Socket tcp_policy_socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
             {
-                if (tcp_policy_socket.Blocking)
+                tcp_policy_socket.Bind(new IPEndPoint(IPAddress.Parse(Common.SERVER_TCP_IP), Common.SERVER_POLICY_TCP_PORT));
+                tcp_policy_socket.Listen(10);
+                while (true)
                 {
-                    Socket connClient = tcp_policy_socket.Accept();
-                    byte[] buff = new byte[POLICY_REQUEST_STRING.Length];
-                    connClient.Receive(buff);
-                    string text = Encoding.UTF8.GetString(buff, 0, buff.Length);
-                    if (text == POLICY_REQUEST_STRING)
+                    if (tcp_policy_socket.Blocking)
                     {
-                        SendPolicy(connClient);
-                        connClient.Close();
+                        Socket connClient = tcp_policy_socket.Accept();
+                        try
+                        {
+                            byte[] buff = new byte[POLICY_REQUEST_STRING.Length];
+                            connClient.Receive(buff);
+                            string text = Encoding.UTF8.GetString(buff, 0, buff.Length);
+                            if (text == POLICY_REQUEST_STRING)
+                            {
+                                SendPolicy(connClient);
+                                connClient.Close();
+                            }
+                            else
+                            {
+                                Console.WriteLine("not a sure request string!");
+                            }
+                        }
+                        catch (SocketException ex)
+                        {
+                            Console.WriteLine(ex.ErrorCode + "：" + ex.ToString());
+                        }
                     }
-                    else
-                    {
-                        Console.WriteLine("not a sure request string!");
-                    }
+
+
                 }
-
-
             }
         }
 
@@ -177,20 +195,29 @@ namespace SqlServerProfiler.Host
         {
 
 
-            Socket tcp_info_socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            tcp_info_socket.Bind(new IPEndPoint(IPAddress.Parse(Common.SERVER_TCP_IP), Common.SERVER_INFO_TCP_PORT));
-            tcp_info_socket.Listen(10);
-            while (true)
+            using (Socket tcp_info_socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
             {
-
-                _clientSocket = tcp_info_socket.Accept();
-                byte[] buff = new byte[1024];
-                _clientSocket.Receive(buff);
-                lock (_lock)
+                tcp_info_socket.Bind(new IPEndPoint(IPAddress.Parse(Common.SERVER_TCP_IP), Common.SERVER_INFO_TCP_PORT));
+                tcp_info_socket.Listen(10);
+                while (true)
                 {
-                    _clientList.Add(_clientSocket);
-                }
 
+                    _clientSocket = tcp_info_socket.Accept();
+                    byte[] buff = new byte[1024];
+                    try
+                    {
+                        _clientSocket.Receive(buff);
+                    }
+                    catch (SocketException ex)
+                    {
+                        Console.WriteLine(ex.ErrorCode + "：" + ex.ToString());
+                    }
+                    lock (_lock)
+                    {
+                        _clientList.Add(_clientSocket);
+                    }
+
+                }
             }
 
         }
@@ -208,41 +235,51 @@ namespace SqlServerProfiler.Host
             server.InitializeAsReader(conn, TDF_FILE);
             Console.WriteLine("TraceServer开始启动！");
 
-            while (server.Read())
+            try
             {
-
-                #region 获取记录字段
-                EventData eventData = new EventData()
+                while (server.Read())
                 {
 
-                    EventClass = server["EventClass"].ToString(),
-                    TextData = server["TextData"] != null ? server["TextData"].ToString() : "",
-                    ApplicationName = server["ApplicationName"] != null ? server["ApplicationName"].ToString() : "",
-                    NTUserName = server["NTUserName"] != null ? server["NTUserName"].ToString() : "",
-                    LoginName = server["LoginName"] != null ? server["LoginName"].ToString() : "",
-                    CPU = server["CPU"] != null ? server["CPU"].ToString() : "",
-                    Reads = server["Reads"] != null ? server["Reads"].ToString() : "",
-                    Writes = server["Writes"] != null ? server["Writes"].ToString() : "",
-                    Duration = server["Duration"] != null ? server["Duration"].ToString() : "",
-                    ClientProcessID = server["ClientProcessID"] != null ? server["ClientProcessID"].ToString() : "",
-                    SPID = server["SPID"] != null ? server["SPID"].ToString() : "",
-                    StartTime = server["StartTime"] != null ? server["StartTime"].ToString() : "",
-                    EndTime = server["EndTime"] != null ? server["EndTime"].ToString() : ""
-                };
-                #endregion
+                    #region 获取记录字段
+                    EventData eventData = new EventData()
+                    {
 
-                var outputStr = JsonConvert.SerializeObject(eventData);
-                if (string.IsNullOrEmpty(outputStr))
-                {
-                    continue;
-                }
+                        EventClass = server["EventClass"].ToString(),
+                        TextData = server["TextData"] != null ? server["TextData"].ToString() : "",
+                        ApplicationName = server["ApplicationName"] != null ? server["ApplicationName"].ToString() : "",
+                        NTUserName = server["NTUserName"] != null ? server["NTUserName"].ToString() : "",
+                        LoginName = server["LoginName"] != null ? server["LoginName"].ToString() : "",
+                        CPU = server["CPU"] != null ? server["CPU"].ToString() : "",
+                        Reads = server["Reads"] != null ? server["Reads"].ToString() : "",
+                        Writes = server["Writes"] != null ? server["Writes"].ToString() : "",
+                        Duration = server["Duration"] != null ? server["Duration"].ToString() : "",
+                        ClientProcessID = server["ClientProcessID"] != null ? server["ClientProcessID"].ToString() : "",
+                        SPID = server["SPID"] != null ? server["SPID"].ToString() : "",
+                        StartTime = server["StartTime"] != null ? server["StartTime"].ToString() : "",
+                        EndTime = server["EndTime"] != null ? server["EndTime"].ToString() : ""
+                    };
+                    #endregion
 
-                lock (_lock)
-                {
-                    _queues.Enqueue(outputStr);
+                    var outputStr = JsonConvert.SerializeObject(eventData);
+                    if (string.IsNullOrEmpty(outputStr))
+                    {
+                        continue;
+                    }
+
+                    lock (_lock)
+                    {
+                        _queues.Enqueue(outputStr);
+                    }
                 }
             }
-            server.Close();
+            catch (Exception ex)
+            {
+                Trace.TraceError(ex.ToString());
+            }
+            finally
+            {
+                server.Close();
+            }
 
         }
 
