@@ -139,12 +139,12 @@ namespace SqlServerProfiler.Host
         private void SendPolicy(Socket socket)
         {
             FileStream fs = new FileStream(POLICY_FILE, FileMode.Open);
-            int fileLenth = (int)fs.Length;
-            byte[] buff = new byte[fileLenth];
-            fs.Read(buff, 0, fileLenth);
+            int fileLength = (int)fs.Length;
+            byte[] buff = new byte[fileLength];
+            fs.Read(buff, 0, fileLength);
             fs.Close();
 
-            socket.Send(buff, fileLenth, SocketFlags.None);
+            socket.Send(buff, fileLength, SocketFlags.None);
         }
 
         private Thread CreateThread(System.Action method)
