@@ -75,7 +75,7 @@ namespace SqlServerProfiler.Host
                                     }
                                     catch (SocketException ex)
                                     {
-                                        if (ex.ErrorCode == 10054)
+                                        if (ex.SocketErrorCode == SocketError.ConnectionReset)
                                         {
                                             continue;
                                         }
